@@ -1,0 +1,9 @@
+namespace ColoredMoodBar11
+{
+    /// <summary>
+    /// Empty type with no members.
+    /// </summary>
+    public class AnimalBar
+    {
+    }
+}

@@ -1,0 +1,1 @@
+namespace ThreaderLib{public interface IThreaderTask{object Input{get;set;}object Output{get;set;}long MsTaken{get;set;}bool Running{get;set;}bool Complete{get;set;}string Name{get;set;}void StartTask();}}
