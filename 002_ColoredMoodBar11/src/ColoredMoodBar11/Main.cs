@@ -4,6 +4,8 @@ using RimWorld;
 using UnityEngine;
 using Verse;
 using Verse.AI;
+using ColoredMoodBar13;
+using MoodBarPatch;
 
 namespace ColoredMoodBar11
 {

@@ -4,6 +4,8 @@ using UnityEngine;
 using Verse;
 using Verse.AI;
 using Verse.Sound;
+using ColoredMoodBar13;
+using MoodBarPatch;
 
 namespace ColoredMoodBar11
 {

@@ -4,6 +4,8 @@ using System;
 using System.Collections.Generic;
 using UnityEngine;
 using Verse;
+using ColoredMoodBar11;
+using MoodBarPatch;
 
 namespace ColoredMoodBar13
 {
@@ -51,12 +53,12 @@ namespace ColoredMoodBar13
 		private float BreakThresholdExtreme;
 		private float BreakThresholdMajor;
 		public float LabelWidth;
-		private bool InAggroMentalState;
-		private bool InMentalState;
-		private bool IsIdle;
-        private bool IsBurning;
-        private bool IsFleeing;
-        private bool IsAttacking;
+		public bool InAggroMentalState;
+		public bool InMentalState;
+		public bool IsIdle;
+        public bool IsBurning;
+        public bool IsFleeing;
+        public bool IsAttacking;
         public string LabelFormingCaravan;
         public string LabelMedicalRest;
         public string LabelSleeping;
@@ -64,6 +66,14 @@ namespace ColoredMoodBar13
         public string LabelAttacking;
         public string LabelIdle;
         public string LabelBurning;
+        public string MentalStateLabel;
+        public string InspiredLabel;
+        public bool IsFormingCaravan;
+        public bool InMedicalRest;
+        public bool IsAsleep;
+        public bool IsInspired;
+        public bool HasIcon;
+        public Vector2 IconPos;
         public float HealthLevelPercent;
         public Color PawnNameColor;
         public bool IsDrafted;
@@ -184,6 +194,8 @@ namespace ColoredMoodBar13
 
 			// Recomputed every update, since the bar scale can change without the rect changing.
 			PawnTexturePosition = GetPawnTextureRect(rect.position, colonistBar);
+			// The first status icon sits in the entry's bottom-left corner, inset by 1 px.
+			IconPos = new Vector2(rect.x + 1f, rect.yMax - 20f * colonistBar.Scale - 1f);
 
 			DefaultColor = new Color(1f, 1f, 1f, EntryRectAlpha);
             DefaultColor2 = new Color(1f, 1f, 1f, EntryRectAlpha * 0.8f);
@@ -392,52 +404,68 @@ namespace ColoredMoodBar13
             }
             if (CaravanFormingUtility.IsFormingCaravan(colonist))
             {
-                IconsToDraw.Add(new IconDrawCall(Main.Icon_FormingCaravan, "ActivityIconFormingCaravan".Translate()));
+                LabelFormingCaravan = "ActivityIconFormingCaravan".Translate();
+                IconsToDraw.Add(new IconDrawCall(Main.Icon_FormingCaravan, LabelFormingCaravan));
+                IsFormingCaravan = true;
             }
             // Only one activity icon is shown from this chain, in the order listed. Burning,
             // inspiration and role icons are added independently.
             if (colonist.InAggroMentalState)
             {
-                IconsToDraw.Add(new IconDrawCall(Main.Icon_MentalStateAggro, colonist.MentalStateDef.LabelCap));
+                MentalStateLabel = colonist.MentalStateDef.LabelCap;
+                IconsToDraw.Add(new IconDrawCall(Main.Icon_MentalStateAggro, MentalStateLabel));
                 InAggroMentalState = true;
             }
             else if (colonist.InMentalState)
             {
-                IconsToDraw.Add(new IconDrawCall(Main.Icon_MentalStateNonAggro, colonist.MentalStateDef.LabelCap));
+                MentalStateLabel = colonist.MentalStateDef.LabelCap;
+                IconsToDraw.Add(new IconDrawCall(Main.Icon_MentalStateNonAggro, MentalStateLabel));
                 InMentalState = true;
             }
             else if (RestUtility.InBed(colonist) && RestUtility.CurrentBed(colonist).Medical)
             {
-                IconsToDraw.Add(new IconDrawCall(Main.Icon_MedicalRest, "ActivityIconMedicalRest".Translate()));
+                LabelMedicalRest = "ActivityIconMedicalRest".Translate();
+                IconsToDraw.Add(new IconDrawCall(Main.Icon_MedicalRest, LabelMedicalRest));
+                InMedicalRest = true;
             }
             else if (colonist.CurJob != null && colonist.jobs.curDriver.asleep)
             {
-                IconsToDraw.Add(new IconDrawCall(Main.Icon_Sleeping, "ActivityIconSleeping".Translate()));
+                LabelSleeping = "ActivityIconSleeping".Translate();
+                IconsToDraw.Add(new IconDrawCall(Main.Icon_Sleeping, LabelSleeping));
+                IsAsleep = true;
             }
             else if (colonist.CurJob != null && colonist.CurJob.def == JobDefOf.FleeAndCower)
             {
-                IconsToDraw.Add(new IconDrawCall(Main.Icon_Fleeing, "ActivityIconFleeing".Translate()));
+                LabelFleeing = "ActivityIconFleeing".Translate();
+                IconsToDraw.Add(new IconDrawCall(Main.Icon_Fleeing, LabelFleeing));
                 IsFleeing = true;
             }
             else if (flag2)
             {
-                IconsToDraw.Add(new IconDrawCall(Main.Icon_Attacking, "ActivityIconAttacking".Translate()));
+                LabelAttacking = "ActivityIconAttacking".Translate();
+                IconsToDraw.Add(new IconDrawCall(Main.Icon_Attacking, LabelAttacking));
                 IsAttacking = true;
             }
             else if (colonist.mindState.IsIdle && GenDate.DaysPassed >= 1)
             {
-                IconsToDraw.Add(new IconDrawCall(Main.Icon_Idle, "ActivityIconIdle".Translate()));
+                LabelIdle = "ActivityIconIdle".Translate();
+                IconsToDraw.Add(new IconDrawCall(Main.Icon_Idle, LabelIdle));
                 IsIdle = true;
             }
             if (colonist.IsBurning())
             {
-                IconsToDraw.Add(new IconDrawCall(Main.Icon_Burning, "ActivityIconBurning".Translate()));
+                LabelBurning = "ActivityIconBurning".Translate();
+                IconsToDraw.Add(new IconDrawCall(Main.Icon_Burning, LabelBurning));
                 IsBurning = true;
             }
             if (colonist.Inspired)
             {
-                IconsToDraw.Add(new IconDrawCall(Main.Icon_Inspired, colonist.InspirationDef.LabelCap));
+                InspiredLabel = colonist.InspirationDef.LabelCap;
+                IconsToDraw.Add(new IconDrawCall(Main.Icon_Inspired, InspiredLabel));
+                IsInspired = true;
             }
+            // The icons so far are the ones the bar drawer shows.
+            HasIcon = IconsToDraw.Count > 0;
             // Slaves show only their guest icon and skip the role and faction icons.
             if (colonist.IsSlaveOfColony)
             {
@@ -576,7 +604,7 @@ namespace ColoredMoodBar13
 						case 3:
 							IllnessColor = new Color(1f, 0f, 0f, EntryRectAlpha);
 							break;
-						// Level 4 and the extreme or lethal thermal stages keep full opacity, so
+						// Level 4 and the critical or deadly thermal stages keep full opacity, so
 						// they stay visible on faded entries.
 						case 4:
 							IllnessColor = new Color(1f, 0f, 0f);
@@ -592,12 +620,12 @@ namespace ColoredMoodBar13
                             HotColor = Main.Settings.MinorHot;
                             HotColor.a = EntryRectAlpha;
 							break;
-                        case TemperatureInjuryStage.Major:
+                        case TemperatureInjuryStage.Serious:
                             HotColor = Main.Settings.SeriousHot;
                             HotColor.a = EntryRectAlpha;
 							break;
-                        case TemperatureInjuryStage.Extreme:
-                        case TemperatureInjuryStage.Lethal:
+                        case TemperatureInjuryStage.Critical:
+                        case TemperatureInjuryStage.Deadly:
                             HotColor = Main.Settings.SeriousHot;
                             break;
                     }
@@ -610,12 +638,12 @@ namespace ColoredMoodBar13
 							ColdColor = Main.Settings.MinorCold;
 							ColdColor.a = EntryRectAlpha;
 							break;
-						case TemperatureInjuryStage.Major:
+						case TemperatureInjuryStage.Serious:
 							ColdColor = Main.Settings.SeriousCold;
 							ColdColor.a = EntryRectAlpha;
 							break;
-						case TemperatureInjuryStage.Extreme:
-						case TemperatureInjuryStage.Lethal:
+						case TemperatureInjuryStage.Critical:
+						case TemperatureInjuryStage.Deadly:
 							ColdColor = Main.Settings.SeriousCold;
 							break;
 					}

@@ -3,6 +3,7 @@ using UnityEngine;
 using Verse;
 
 using SettingsHelper;
+using ColoredMoodBar11;
 
 namespace MoodBarPatch
 {
