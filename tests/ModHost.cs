@@ -12,6 +12,8 @@ namespace Tests
     public static class ModHost
     {
         public static readonly string ConfigFolder = Path.Combine(Path.GetTempPath(), "ColoredMoodBarTests-" + Environment.ProcessId);
+        /// <summary>The refresh rate as startup left it.</summary>
+        public static readonly int StartupRefreshRate;
         private static int nextId = 1000;
         private static float nextX;
 
@@ -21,9 +23,18 @@ namespace Tests
             File.WriteAllText(Path.Combine(ConfigFolder, "Mod_cm.colorcodedmoodbar_MoodPatchMod.xml"), "<SettingsBlock><RefreshRate>5</RefreshRate></SettingsBlock>");
             Find.CurrentMap = new Map();
             GameHost.Start("002_ColoredMoodBar11", "ColoredMoodBar11", ConfigFolder);
+            StartupRefreshRate = ColoredMoodBar11.Main.Settings.RefreshRate;
         }
 
         public static void Start() { }
+
+        /// <summary>Puts every setting back to its initial value, in the settings object the mod and Main share.</summary>
+        public static void DefaultSettings()
+        {
+            var fresh = new MoodBarPatch.MoodPatchSettings();
+            foreach (var field in typeof(MoodBarPatch.MoodPatchSettings).GetFields())
+                field.SetValue(ColoredMoodBar11.Main.Settings, field.GetValue(fresh));
+        }
 
         public static Pawn NewPawn(float mood)
         {

@@ -12,7 +12,7 @@ namespace Tests
         [Fact]
         public void StartupLoadsSettingsPatchesAndReadsTheGame()
         {
-            Assert.Equal(15, Main.Settings.RefreshRate);
+            Assert.Equal(15, ModHost.StartupRefreshRate);
             Assert.Contains("[CMColorCodedMoodBar] CMColorCodedMoodBar1.1/1.2 initialized", Log.Messages);
             Assert.Equal(1f / 7f, Main.ExtremeBreakMoodFraction);
             Assert.Equal(4f / 7f, Main.MajorBreakMoodFraction);

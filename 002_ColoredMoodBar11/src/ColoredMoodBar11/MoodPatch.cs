@@ -236,9 +236,9 @@ namespace ColoredMoodBar11
 
                 if (cache.BleedingSize > 0f)
                 {
-                    // 23 is the largest bleeding size and the only one that pulses. The colour is
-                    // set to pulsing white here, otherwise the current GUI colour is used.
-                    if (cache.BleedingSize == 23f)
+                    // Only a bleed close to death flashes. The colour is set to pulsing white
+                    // here, otherwise the current GUI colour is used.
+                    if (cache.BleedingFlash)
                     {
                         GUI.color = new Color(1f, 1f, 1f, Pulser.PulseBrightness(1f, 0.6f));
                     }

@@ -18,7 +18,7 @@ namespace ColoredMoodBar13
         public int PawnId;
         private long LastUpdated;
         private int RefreshRate;
-        private int ThresholdUpdateCounter;
+        private int ThresholdUpdateCounter = int.MaxValue;
         private readonly int ThresholdUpdateCounterMax;
         public bool HasMood;
 		public float CurrentMoodLevelPercent;
@@ -292,8 +292,8 @@ namespace ColoredMoodBar13
                             break;
                         default:
                             // Drafted, needing tending, in a mental state, burning, idle, fleeing
-                            // or attacking all count as troubled. The activity flags are set only
-                            // in DoIconVars and are reset only for dead pawns.
+                            // or attacking all count as troubled. The activity flags follow the
+                            // colonist's state at each update in DoIconVars.
                             DrawPortrait = colonist.Drafted || colonistIsDead || colonist.health.HasHediffsNeedingTend(false) || InAggroMentalState || InMentalState || IsBurning || IsIdle || IsFleeing || IsAttacking;
                             break;
                     }
@@ -373,6 +373,7 @@ namespace ColoredMoodBar13
         private void DoIconVars(Pawn colonist)
         {
             IconsToDraw.Clear();
+            IsFormingCaravan = InAggroMentalState = InMentalState = InMedicalRest = IsAsleep = IsFleeing = IsAttacking = IsIdle = IsBurning = IsInspired = false;
             if (colonist.Dead)
             {
 				return;
@@ -731,8 +732,8 @@ namespace ColoredMoodBar13
                 Position.yMin = Position.yMax - num;
                 Position.height = num;
 
-                // Thresholds start at zero, so until the first stat read every colonist with a
-                // mood above zero is classed by the fixed bands only.
+                // The counter starts past its maximum, so the first update reads the thresholds;
+                // later reads are throttled by the counter.
                 if (ThresholdUpdateCounter > ThresholdUpdateCounterMax)
                 {
                     float _mentalBreakThreshold = colonist.GetStatValue(StatDefOf.MentalBreakThreshold);
