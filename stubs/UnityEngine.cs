@@ -31,7 +31,7 @@ namespace UnityEngine
         public float yMax { get => y + height; set => height = value - y; }
         public Vector2 center => new Vector2(x + width / 2f, y + height / 2f);
         public Vector2 position => new Vector2(x, y);
-        public bool Contains(Vector2 p) => p.x >= xMin && p.x < xMax && p.y >= yMin && p.y < yMax;
+        public bool Contains(Vector2 p) => p.x >= xMin && p.x <= xMax && p.y >= yMin && p.y <= yMax;
         public bool Equals(Rect o) => x == o.x && y == o.y && width == o.width && height == o.height;
         public override bool Equals(object o) => o is Rect r && Equals(r);
         public override int GetHashCode() => (x, y, width, height).GetHashCode();

@@ -1,3 +1,6 @@
+using System.Reflection;
+using ColoredMoodBar11;
+using MoodBarPatch;
 using RimWorld;
 using UnityEngine;
 using Verse;
@@ -12,8 +15,9 @@ namespace Tests
     public static class ModHost
     {
         public static readonly string ConfigFolder = Path.Combine(Path.GetTempPath(), "ColoredMoodBarTests-" + Environment.ProcessId);
-        /// <summary>The refresh rate as startup left it.</summary>
+        /// <summary>The refresh rate and the six mood textures as startup left them.</summary>
         public static readonly int StartupRefreshRate;
+        public static readonly string[] StartupMoodTextures;
         private static int nextId = 1000;
         private static float nextX;
 
@@ -23,17 +27,20 @@ namespace Tests
             File.WriteAllText(Path.Combine(ConfigFolder, "Mod_cm.colorcodedmoodbar_MoodPatchMod.xml"), "<SettingsBlock><RefreshRate>5</RefreshRate></SettingsBlock>");
             Find.CurrentMap = new Map();
             GameHost.Start("002_ColoredMoodBar11", "ColoredMoodBar11", ConfigFolder);
-            StartupRefreshRate = ColoredMoodBar11.Main.Settings.RefreshRate;
+            StartupRefreshRate = Main.Settings.RefreshRate;
+            StartupMoodTextures = new[] { Main.extremeBreakTex, Main.majorBreakTex, Main.minorBreakTex, Main.neutralTex, Main.contentTex, Main.happyTex }.Select(t => t.name).ToArray();
         }
 
         public static void Start() { }
 
+        public static readonly FieldInfo[] SettingsFields = typeof(MoodPatchSettings).GetFields(BindingFlags.Public | BindingFlags.Instance | BindingFlags.DeclaredOnly);
+
         /// <summary>Puts every setting back to its initial value, in the settings object the mod and Main share.</summary>
         public static void DefaultSettings()
         {
-            var fresh = new MoodBarPatch.MoodPatchSettings();
-            foreach (var field in typeof(MoodBarPatch.MoodPatchSettings).GetFields())
-                field.SetValue(ColoredMoodBar11.Main.Settings, field.GetValue(fresh));
+            var fresh = new MoodPatchSettings();
+            foreach (var field in SettingsFields)
+                field.SetValue(Main.Settings, field.GetValue(fresh));
         }
 
         public static Pawn NewPawn(float mood)

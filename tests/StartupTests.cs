@@ -18,8 +18,8 @@ namespace Tests
             Assert.Equal(4f / 7f, Main.MajorBreakMoodFraction);
             Assert.Equal("Icon_Idle", Main.Icon_Idle.name);
             Assert.Equal("DeadColonist", Main.DeadColonistTex.name);
-            Assert.Equal("Solid " + Main.Settings.Happy, Main.happyTex.name);
-            Assert.Equal("Solid " + Main.Settings.Extreme, Main.extremeBreakTex.name);
+            var defaults = new MoodBarPatch.MoodPatchSettings();
+            Assert.Equal(new[] { defaults.Extreme, defaults.Major, defaults.Minor, defaults.Neutral, defaults.Content, defaults.Happy }.Select(c => "Solid " + c), ModHost.StartupMoodTextures);
             Assert.Equal("Things/biohazard", Main.illness.name);
             Assert.Equal("Things/thermometer", Main.thermal.name);
             Assert.NotNull(HarmonyLib.Harmony.GetPatchInfo(typeof(ColonistBarColonistDrawer).GetMethod("DrawColonist")));
