@@ -15,7 +15,7 @@ namespace Verse
 {
     public class ModContentPack
     {
-        public string RootDir, Name, PackageId;
+        public string RootDir, PackageId;
         public Assembly Assembly;
     }
 
@@ -61,7 +61,7 @@ namespace Verse
         public static ModContentPack LoadMod(string folder, Assembly assembly)
         {
             var about = XDocument.Load(Path.Combine(folder, "About", "About.xml")).Root;
-            var pack = new ModContentPack { RootDir = folder, Name = about.Element("name")?.Value, PackageId = about.Element("packageId")?.Value, Assembly = assembly };
+            var pack = new ModContentPack { RootDir = folder, PackageId = about.Element("packageId")?.Value, Assembly = assembly };
             RunningMods.Add(pack);
             foreach (var type in assembly.GetTypes().Where(t => t.IsSubclassOf(typeof(Mod)) && !t.IsAbstract))
                 mods.Add((Mod)Activator.CreateInstance(type, pack));

@@ -18,7 +18,6 @@ namespace UnityEngine
     public struct Vector3
     {
         public float x, y, z;
-        public Vector3(float x, float y, float z) { this.x = x; this.y = y; this.z = z; }
     }
 
     public struct Rect : IEquatable<Rect>
@@ -85,7 +84,7 @@ namespace UnityEngine
         public void Apply() { }
     }
 
-    public enum ScaleMode { StretchToFill, ScaleAndCrop, ScaleToFit }
+    public enum ScaleMode { ScaleToFit }
     public enum TextAnchor { UpperLeft, UpperCenter }
     public class GUIStyle { }
 
