@@ -120,7 +120,7 @@ void Settings(List<string> inputs)
     StartMod();
     var window = new Dialog_ModSettings(LoadedModManager.GetMod<Mod>());
     Find.WindowStack.Add(window);
-    var rows = Frame(window, null);
+    var rows = window.DrawFrame();
     for (int i = 0; i + 1 < inputs.Count; i += 2)
     {
         var (verb, what) = (inputs[i], inputs[i + 1]);
@@ -128,28 +128,20 @@ void Settings(List<string> inputs)
         var row = verb == "slide" ? rows.First(r => r.Kind == "Slider")
             : rows.FirstOrDefault(r => r.Text == label && r.Kind != "Label") ?? throw new ArgumentException("no row labelled " + label);
         var x = verb == "slide" ? row.Rect.x + float.Parse(what, inv) * row.Rect.width : row.Rect.center.x;
-        rows = Frame(window, new Vector2(x, row.Rect.center.y));
+        rows = window.DrawFrame(new Vector2(x, row.Rect.center.y));
         if (verb == "pick")
         {
             var hex = what.Split('#')[1];
             var picker = Find.WindowStack.Windows.OfType<Dialog_ColorPicker>().Last();
             picker.Color = new Color(Convert.ToInt32(hex.Substring(0, 2), 16) / 255f, Convert.ToInt32(hex.Substring(2, 2), 16) / 255f, Convert.ToInt32(hex.Substring(4, 2), 16) / 255f);
             picker.Accept();
-            rows = Frame(window, null);
+            rows = window.DrawFrame();
         }
     }
-    foreach (var row in Frame(window, null).Where(r => r.Kind != "ScrollView"))
+    foreach (var row in window.DrawFrame().Where(r => r.Kind != "ScrollView"))
         Console.WriteLine($"{row.Kind,-12} {row.Text} {row.Value}");
     window.Close();
     Console.WriteLine("saved to " + LoadedModManager.ConfigFolder);
-}
-
-List<Drawn> Frame(Window window, Vector2? click)
-{
-    Event.current = new Event { type = click.HasValue ? EventType.MouseDown : EventType.Repaint, mousePosition = click ?? default };
-    DrawLog.Entries.Clear();
-    window.DoWindowContents(new Rect(0f, 0f, 860f, 700f));
-    return DrawLog.Entries.ToList();
 }
 
 void RunThreader(int tasks, int maxThreads)

@@ -177,6 +177,15 @@ namespace Verse
         public abstract void DoWindowContents(Rect inRect);
         public virtual void PreClose() { }
 
+        /// <summary>Draws one frame, with a mouse click at that position if one is given, and returns what was drawn.</summary>
+        public List<Drawn> DrawFrame(Vector2? click = null)
+        {
+            Event.current = new Event { type = click.HasValue ? EventType.MouseDown : EventType.Repaint, mousePosition = click ?? default };
+            DrawLog.Entries.Clear();
+            DoWindowContents(new Rect(0f, 0f, 860f, 700f));
+            return DrawLog.Entries.ToList();
+        }
+
         public void Close()
         {
             PreClose();

@@ -22,22 +22,14 @@ namespace Tests
             Find.WindowStack.Windows.Clear();
             mod = LoadedModManager.GetMod<MoodPatchMod>();
             window = new Dialog_ModSettings(mod);
-            rows = Frame(null);
-        }
-
-        private List<Drawn> Frame(Vector2? click)
-        {
-            Event.current = new Event { type = click.HasValue ? EventType.MouseDown : EventType.Repaint, mousePosition = click ?? default };
-            DrawLog.Entries.Clear();
-            window.DoWindowContents(new Rect(0f, 0f, 860f, 700f));
-            return DrawLog.Entries.ToList();
+            rows = window.DrawFrame();
         }
 
         private void Click(string label, float at = 0.5f)
         {
             var row = rows.Single(r => r.Text == label && r.Kind != "Label" || label == "slider" && r.Kind == "Slider").Rect;
-            Frame(new Vector2(row.x + at * row.width, row.center.y));
-            rows = Frame(null);
+            window.DrawFrame(new Vector2(row.x + at * row.width, row.center.y));
+            rows = window.DrawFrame();
         }
 
         [Fact]
@@ -115,7 +107,7 @@ namespace Tests
             Settings.RefreshRate = 999;
             Settings.PortraitMode = PortraitMode.ShowNone;
             ModHost.Draw(ModHost.NewPawn(0.5f));
-            rows = Frame(null);
+            rows = window.DrawFrame();
             Click("Reset To Default");
             Assert.Equal((Settings.DefaultExtreme, new Color(0.5f, 0.5f, 1f)), (Settings.Extreme, Settings.MinorCold));
             Assert.Equal((true, true, true, false), (Settings.BreakBox, Settings.IllnessIcon, Settings.ThermalIcon, Settings.BreakBoxOnTop));
@@ -145,9 +137,9 @@ namespace Tests
             float ViewHeight(List<Drawn> frame) => frame.Single(r => r.Kind == "ScrollView").Rect.height;
             var before = Bottom(rows);
             Click("ShowOnlyBreaking");
-            var clicked = Frame(null);
+            var clicked = window.DrawFrame();
             Assert.True(Bottom(clicked) > before);
-            Assert.Equal(Bottom(clicked), ViewHeight(Frame(null)));
+            Assert.Equal(Bottom(clicked), ViewHeight(window.DrawFrame()));
         }
 
         [Fact]
