@@ -625,7 +625,8 @@ namespace ColoredMoodBar13
             }
 
             // The icons are laid out left to right from the bar origin: a square illness icon,
-            // then half-width hot and cold icons. At a scale of 1 that gives 16x16 and 8x16.
+            // then half-width hot and cold icons. At a scale of 1 that gives 16x16 and 8x16. An
+            // icon that goes away moves the ones after it back.
             float rectHeight = 16f * scale;
             float rectWidthThermal = rectHeight / 2;
             float rectX = rect.x;
@@ -633,7 +634,8 @@ namespace ColoredMoodBar13
 
             if ((Illness && (rectChanged || illness != Illness)) ||
                 (ThermalHot && (rectChanged || therm != ThermalHot)) ||
-                (ThermalCold && (rectChanged || thermC != ThermalCold)))
+                (ThermalCold && (rectChanged || thermC != ThermalCold)) ||
+                (illness && !Illness) || (therm && !ThermalHot))
             {
                 if (Illness)
                 {

@@ -658,8 +658,9 @@ namespace ColoredMoodBar13
             float y = rect.y;
 
             // Icons are laid out left to right from the entry's top-left corner. The illness icon
-            // is full width, and each thermal icon is half width.
-            if ((Illness && (rectChanged || !wasIll)) || (ThermalHot && (rectChanged || !wasThermalHot)) || (ThermalCold && (rectChanged || !wasThermalCold)))
+            // is full width, and each thermal icon is half width. An icon that goes away moves
+            // the ones after it back.
+            if ((Illness && (rectChanged || !wasIll)) || (ThermalHot && (rectChanged || !wasThermalHot)) || (ThermalCold && (rectChanged || !wasThermalCold)) || (wasIll && !Illness) || (wasThermalHot && !ThermalHot))
             {
                 if(Illness)
                 {
