@@ -18,7 +18,7 @@ namespace ColoredMoodBar13
         private long LastUpdated; // milliseconds
         private int RefreshRate; //milliseconds
         
-        private int ThresholdUpdateCounter = 0;
+        private int ThresholdUpdateCounter = int.MaxValue;
         private readonly int ThresholdUpdateCounterMax;
 
         public bool HasMood;
@@ -318,9 +318,10 @@ namespace ColoredMoodBar13
                 rect2.yMax = Widgets.AdjustCoordToUIScalingCeil(rect3.yMax + 0.00001f);
             }
 
-            // The texture is created once at the first label size. CopyTexture needs matching
-            // sizes, so a later change in width would not match it.
-            if (LabelTexture == null)
+            // CopyTexture needs matching sizes, so the texture is made anew whenever the label
+            // size changes.
+            if (LabelTexture == null || LabelTexture.width != (int) LabelRect.width ||
+                LabelTexture.height != (int) LabelRect.height)
                 LabelTexture = new Texture2D((int) LabelRect.width, (int) LabelRect.height, TextureFormat.ARGB32,
                     false);
 
@@ -658,10 +659,10 @@ namespace ColoredMoodBar13
             if (Main.Settings.ShowGender && (rectChanged || alphaChanged))
             {
                 Gender = colonist.gender;
-                // The gender icon sits one icon height above the bar, at the x where the thermal
-                // icons stopped. That x is only advanced when the icon block above was rebuilt in
-                // this call.
-                GenderRect = new Rect(rectX, rectY - rectHeight, rectHeight, rectHeight);
+                // The gender icon sits one icon height above the bar, at the x where the illness
+                // and hot icons end, whether or not the icon block above was rebuilt in this call.
+                GenderRect = new Rect(rect.x + (Illness ? rectHeight : 0f) + (ThermalHot ? rectWidthThermal : 0f),
+                    rectY - rectHeight, rectHeight, rectHeight);
                 switch (Gender)
                 {
                     case Gender.Male:
@@ -737,9 +738,8 @@ namespace ColoredMoodBar13
                 Position.height = height;
 
                 // MentalBreakThreshold is a stat lookup, so it is only reread after the counter
-                // goes past its maximum. Between rereads the cached thresholds are used. Before
-                // the first reread all three are 0, so every mood above 0 starts at Neutral or
-                // higher.
+                // goes past its maximum. Between rereads the cached thresholds are used. The
+                // counter starts past its maximum, so the first update reads them.
                 if (ThresholdUpdateCounter > ThresholdUpdateCounterMax)
                 {
                     float threshold = colonist.GetStatValue(StatDefOf.MentalBreakThreshold);
